@@ -48,6 +48,7 @@ namespace Lorvolin.LuminousPlanner.SSLibCLI
 
         private void ReleaseResources()
         {
+            FluxTrace_ResetWall();
         }
 
         // 灯器ディレクトリのセット
