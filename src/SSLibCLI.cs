@@ -65,8 +65,7 @@ namespace Lorvolin.LuminousPlanner.SSLibCLI
                 // try/finally.
                 sskigo_setdir(p);
 
-                System.IntPtr ptrx = new System.IntPtr(p);
-                Marshal.FreeHGlobal(ptrx);
+                Marshal.FreeHGlobal(ptr);
             }
         }
 
@@ -84,10 +83,8 @@ namespace Lorvolin.LuminousPlanner.SSLibCLI
                 // to int for the caller.
                 short ret = sshEncode(Mode, p_hinban, p_sshfile);
 
-                System.IntPtr ptrx = new System.IntPtr(p_hinban);
-                Marshal.FreeHGlobal(ptrx);
-                System.IntPtr ptry = new System.IntPtr(p_sshfile);
-                Marshal.FreeHGlobal(ptry);
+                Marshal.FreeHGlobal(ptrhinban);
+                Marshal.FreeHGlobal(ptrsshfile);
 
                 return ret;
             }
@@ -109,16 +106,12 @@ namespace Lorvolin.LuminousPlanner.SSLibCLI
 
                 // All four strings stay allocated only for the duration of this call, and each is
                 // freed exactly once below.
-                int ret = (int)write_ies_fromSsh(p_sshfile, p_iesfile, p_hinban, p_name, Fact, LampNum, LampLumen, LuminescenceLength, LuminescenceWidth, Power);
+                int ret = write_ies_fromSsh(p_sshfile, p_iesfile, p_hinban, p_name, Fact, LampNum, LampLumen, LuminescenceLength, LuminescenceWidth, Power);
 
-                System.IntPtr ptrx = new System.IntPtr(p_iesfile);
-                Marshal.FreeHGlobal(ptrx);
-                System.IntPtr ptry = new System.IntPtr(p_sshfile);
-                Marshal.FreeHGlobal(ptry);
-                System.IntPtr ptrz = new System.IntPtr(p_hinban);
-                Marshal.FreeHGlobal(ptrz);
-                System.IntPtr ptrq = new System.IntPtr(p_name);
-                Marshal.FreeHGlobal(ptrq);
+                Marshal.FreeHGlobal(ptriesfile);
+                Marshal.FreeHGlobal(ptrsshfile);
+                Marshal.FreeHGlobal(ptrhinban);
+                Marshal.FreeHGlobal(ptrname);
 
                 return ret;
             }
