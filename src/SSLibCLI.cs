@@ -125,12 +125,12 @@ namespace Lorvolin.LuminousPlanner.SSLibCLI
         {
             // These receive the extra statistics from the fuller overload and are discarded, so
             // callers of this form get only max, min, average and count.
-            double a = 0, b = 0, c = 0;
+            double u_min_average = 0, u_min_max = 0, u_average_max = 0;
             return CalcIlluminanceStatistic2(e, nH, nV, hd, vd,
                                             Block, PointNum,
                                             TrimBlock, TrimVertexNum, TrimBlockNum,
                                             ref e_max, ref e_min, ref e_average,
-                                            ref a, ref b, ref c, ref num);
+                                            ref u_min_average, ref u_min_max, ref u_average_max, ref num);
         }
 
         public double CalcVeilingLuminanceEnvironment(double shodo, double reflectance)
@@ -148,14 +148,14 @@ namespace Lorvolin.LuminousPlanner.SSLibCLI
                 // Counts are stored alongside the converted arrays so FluxTrace_ResetWall knows
                 // how many poly buffers to release. A second call without a reset replaces the
                 // pointers and loses the earlier blocks.
-                nw = ShadingSurfaceDT.Count;
-                nv = WallDT.Count;
+                shading_num = ShadingSurfaceDT.Count;
+                wall_num = WallDT.Count;
 
                 //陰影専用の解析対象面
-                nu = tr(ShadingSurfaceDT);
+                shading_surf = alloc_surf(ShadingSurfaceDT);
 
                 //壁面
-                nt = tr(WallDT);
+                wall_surf = alloc_surf(WallDT);
 
                 return true;
             }
@@ -168,23 +168,23 @@ namespace Lorvolin.LuminousPlanner.SSLibCLI
             unsafe
             {
 
-                FLUXTRACE_SURF* his;
+                FLUXTRACE_SURF* surf;
                 int j;
 
                 // Frees each surface's poly buffer before the array that holds them, using the
                 // counts saved by FluxTrace_SetWall. The counts must still match the arrays here,
                 // or the loop reads past them or leaks buffers.
-                for (his = nu, j = nw; 0 < j; --j, ++his)
-                    free(his->poly);
-                free(nu);
+                for (surf = shading_surf, j = shading_num; 0 < j; --j, ++surf)
+                    free(surf->poly);
+                free(shading_surf);
                 // Zeroing the count and nulling the pointer lets a second reset run no loop and
                 // pass null to free, instead of freeing the same blocks twice.
-                nw = 0; nu = null;
+                shading_num = 0; shading_surf = null;
 
-                for (his = nt, j = nv; 0 < j; --j, ++his)
-                    free(his->poly);
-                free(nt);
-                nv = 0; nt = null;
+                for (surf = wall_surf, j = wall_num; 0 < j; --j, ++surf)
+                    free(surf->poly);
+                free(wall_surf);
+                wall_num = 0; wall_surf = null;
 
                 return true;
             }

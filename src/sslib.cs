@@ -23,8 +23,8 @@ namespace Lorvolin.LuminousPlanner.SSLibCLI
     {
         private int errmsg_mode;
         private string kigo_dir = "";
-        private int nw, nv;
-        private FLUXTRACE_SURF* nu, nt;
+        private int shading_num, wall_num;
+        private FLUXTRACE_SURF* shading_surf, wall_surf;
 
         private void sserrmsg_set(int mode)
         {
@@ -176,7 +176,7 @@ namespace Lorvolin.LuminousPlanner.SSLibCLI
             return 0.035 * reflectance * shodo / Math.PI;
         }
 
-        private static FLUXTRACE_SURF* tr(List<FluxTrace_Surface> surfaces)
+        private static FLUXTRACE_SURF* alloc_surf(List<FluxTrace_Surface> surfaces)
         {
             FLUXTRACE_SURF* s = (FLUXTRACE_SURF*)Marshal.AllocHGlobal(sizeof(FLUXTRACE_SURF) * surfaces.Count);
             for (int i = 0; i < surfaces.Count; i++)
