@@ -54,16 +54,16 @@ public class SslibTests
     public void StatisticCountsPointsInsideTheBlockLessTrims()
     {
         using var lib = new sslib();
-        double max = 0, min = 0, ave = 0, a = 0, b = 0, c = 0;
+        double max = 0, min = 0, ave = 0, u_min_average = 0, u_min_max = 0, u_average_max = 0;
         int num = 0;
         double[] block = { -0.5, -0.5, 2.5, -0.5, 2.5, 2.5, -0.5, 2.5 };
         Assert.Equal(0, lib.CalcIlluminanceStatistic(E, 4, 3, 1, 1, block, 4, Trims, new[] { 4, 3 }, 2, ref max, ref min, ref ave, ref num));
         Assert.Equal((22.0, 1.0, 7), (max, min, num));
         Assert.Equal(73.0 / 7, ave, 9);
-        lib.CalcIlluminanceStatistic2(E, 4, 3, 1, 1, block, 4, Trims, new[] { 4, 3 }, 2, ref max, ref min, ref ave, ref a, ref b, ref c, ref num);
-        Assert.Equal(7.0 / 73, a, 9);
-        Assert.Equal(1.0 / 22, b, 9);
-        Assert.Equal(73.0 / 154, c, 9);
+        lib.CalcIlluminanceStatistic2(E, 4, 3, 1, 1, block, 4, Trims, new[] { 4, 3 }, 2, ref max, ref min, ref ave, ref u_min_average, ref u_min_max, ref u_average_max, ref num);
+        Assert.Equal(7.0 / 73, u_min_average, 9);
+        Assert.Equal(1.0 / 22, u_min_max, 9);
+        Assert.Equal(73.0 / 154, u_average_max, 9);
 
         double[] empty = { 0.2, 0.2, 0.8, 0.2, 0.8, 0.8, 0.2, 0.8 };
         Assert.Equal(-1, lib.CalcIlluminanceStatistic(E, 4, 3, 1, 1, empty, 4, Trims, new[] { 4, 3 }, 2, ref max, ref min, ref ave, ref num));
